@@ -333,6 +333,7 @@ namespace RimWorld
     public class Pawn_GeneTracker
     {
         private List<Gene> genes = new List<Gene>();
+        public List<Gene> GenesListForReading => genes;
         public Gene GetGene(GeneDef def) => genes.Find(g => g.def == def);
         public bool HasActiveGene(GeneDef def) => ModsConfig.BiotechActive && GetGene(def) != null;
         public Gene AddGene(GeneDef def, bool xenogene)
@@ -406,7 +407,8 @@ namespace RimWorld
         public MentalStateDef mentalState;
         public Type workerClass = typeof(MentalBreakWorker);
         private MentalBreakWorker worker;
-        public MentalBreakWorker Worker => worker ??= (MentalBreakWorker)Activator.CreateInstance(workerClass);
+        public MentalBreakWorker Worker => worker ??= MakeWorker();
+        private MentalBreakWorker MakeWorker() { var w = (MentalBreakWorker)Activator.CreateInstance(workerClass); w.def = this; return w; }
     }
 
     public class MentalBreakWorker

@@ -50,12 +50,13 @@ namespace Verse
             _ => value.ToString()
         };
 
-        internal static object FromText(string text, Type type)
+        public static object FromText(string text, Type type)
         {
             if (text == null) return null;
             if (typeof(Def).IsAssignableFrom(type)) return GenDefDatabase.GetDef(type, text);
             if (type.IsEnum) return Enum.Parse(type, text);
             if (type == typeof(string)) return text;
+            if (type == typeof(IntVec3)) return IntVec3.FromString(text);
             return Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
         }
 
