@@ -266,6 +266,9 @@ namespace AscensionAndFall
     [HarmonyPatch(typeof(Pawn), nameof(Pawn.PreApplyDamage))]
     public static class Pawn_PreApplyDamage_Patch
     {
+        /// <summary>True while the Component injury below is dealt, so that hit lands instead of being caught again.</summary>
+        private static bool dealingComponentInjury;
+
         /// <summary>
         /// Runs after the game's own absorption checks and stops at once if the damage is already
         /// absorbed. Setting absorbed to true keeps the hit from being applied.
@@ -301,7 +304,7 @@ namespace AscensionAndFall
                 if (fallDef != null)
                 {
                     var fall = instigator.health.hediffSet.GetFirstHediffOfDef(fallDef) as Hediff_Fall;
-                    if (fall != null && fall.shape == HaloShape.Component)
+                    if (fall != null && fall.shape == HaloShape.Component && !dealingComponentInjury)
                     {
                         MentalStateDef socialFightDef = DefDatabase<MentalStateDef>.GetNamed("SocialFight", false);
                         // Both pawns must be in the SocialFight mental state at this moment;
@@ -350,7 +353,8 @@ namespace AscensionAndFall
                                 // Deals 25 blunt damage with zero armor penetration and angle -1,
                                 // credited to the Component pawn.
                                 DamageInfo iDinfo = new DamageInfo(DamageDefOf.Blunt, 25f, 0f, -1f, instigator, iPart);
-                                __instance.TakeDamage(iDinfo);
+                                dealingComponentInjury = true;
+                                try { __instance.TakeDamage(iDinfo); } finally { dealingComponentInjury = false; }
                                 Messages.Message("AF_Component_SocialFightInjure".Translate(instigator.LabelShort, __instance.LabelShort), instigator, MessageTypeDefOf.NegativeEvent, true);
                             }
                         }

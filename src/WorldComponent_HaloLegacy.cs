@@ -79,7 +79,7 @@ namespace AscensionAndFall
         }
 
         /// <summary>
-        /// Snapshots a pawn's name, childhood backstory defName, skills, trait labels and halo
+        /// Snapshots a pawn's name, childhood backstory defName, skills, trait defNames and halo
         /// shape, stores the snapshot as active and returns its new ID. A null pawn returns -1
         /// without using up an ID.
         /// </summary>
@@ -154,9 +154,9 @@ namespace AscensionAndFall
                 {
                     if (trait.def != null)
                     {
-                        // Traits are stored as display labels rather than defs, so the snapshot
-                        // holds text, which the fragment inspect string joins with commas.
-                        data.traits.Add(trait.Label);
+                        // Traits are stored by defName, which HijackFinalize looks up again; the
+                        // fragment inspect string joins them with commas.
+                        data.traits.Add(trait.def.defName);
                     }
                 }
             }

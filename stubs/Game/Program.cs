@@ -20,7 +20,7 @@ namespace StandInGame
   newgame | save <file> | load <file> | tick <n> | seed <n> | roll <v> [v...] | quit
   spawn <kind> <x> <z> [faction] | generate [kind] | pawns | things | defs [prefix]
   pawn <p> | stat <p> <stat> | job <p> <job|none> | thoughts <p> | render <p> [North|East|South|West]
-  gene <p> <gene> | trait <p> <trait> | hediff <p> <hediff> [severity] | unhediff <p> <hediff> | precept <precept>
+  gene <p> <gene> | trait <p> <trait> | skill <p> <skill> <level> | hediff <p> <hediff> [severity] | unhediff <p> <hediff> | precept <precept>
   break <p> [mood] | hit <p> <damage> <amount> [instigator] | fight <a> <b> | fightchance <a> <b>
   opinion <a> <b> [value] | psyfocus <p> <offset> | kill <p> | resurrect <p>
   bill <recipe> <doer> <patient|-> [thing ids] | place <thing> <x> <z> | inspect <id>
@@ -105,7 +105,7 @@ namespace StandInGame
                 case "help": Log.Print(Help); break;
                 case "newgame": Verse.Game.NewGame(); Log.Print("New game: a 50x50 map, factions " + string.Join(", ", Find.FactionManager.allFactions.Select(f => f.name))); break;
                 case "seed": Rand.Seed = Int(a[1]); break;
-                case "roll": foreach (string v in a.Skip(1)) Rand.Queued.Enqueue(Float(v)); break;
+                case "roll": Rand.Queued.Clear(); foreach (string v in a.Skip(1)) Rand.Queued.Enqueue(Float(v)); break;
                 case "tick":
                     for (int i = 0, n = Int(a[1]); i < n; i++) Find.TickManager.DoSingleTick();
                     Log.Print($"Tick {Find.TickManager.TicksGame} (hour {GenLocalDate.HourOfDay(Map)}).");
@@ -133,6 +133,7 @@ namespace StandInGame
                 case "stat": Log.Print($"{P(a[1]).LabelShort} {a[2]}: {P(a[1]).GetStatValue(Def<StatDef>(a[2])).ToString("0.###", CultureInfo.InvariantCulture)}"); break;
                 case "job": P(a[1]).CurJob = a[2] == "none" ? null : new Job(Def<JobDef>(a[2])); Log.Print($"{P(a[1]).LabelShort} is doing {P(a[1]).CurJob?.def.defName ?? "nothing"}."); break;
                 case "gene": P(a[1]).genes.AddGene(Def<GeneDef>(a[2]), true); Log.Print($"{P(a[1]).LabelShort} has gene {a[2]}."); break;
+                case "skill": P(a[1]).skills.GetSkill(Def<SkillDef>(a[2])).Level = Int(a[3]); Log.Print($"{P(a[1]).LabelShort}'s {a[2]} is {P(a[1]).skills.GetSkill(Def<SkillDef>(a[2])).Level}."); break;
                 case "trait": P(a[1]).story.traits.GainTrait(new Trait(Def<TraitDef>(a[2]))); Log.Print($"{P(a[1]).LabelShort} has trait {a[2]}."); break;
                 case "hediff":
                 {
@@ -234,7 +235,7 @@ namespace StandInGame
                     break;
                 case "debug":
                 {
-                    var actions = AppDomain.CurrentDomain.GetAssemblies().SelectMany(x => x.GetTypes()).SelectMany(t => t.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static))
+                    var actions = Loader.ModAssembly.GetTypes().SelectMany(t => t.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static))
                         .Select(m => (m, attr: m.GetCustomAttribute<DebugActionAttribute>())).Where(x => x.attr != null).OrderBy(x => x.attr.category).ToList();
                     if (a.Length == 1) { for (int i = 0; i < actions.Count; i++) Log.Print($"{i + 1}. [{actions[i].attr.category}] {actions[i].attr.name} ({actions[i].attr.actionType})"); break; }
                     var (method, attr) = actions[Int(a[1]) - 1];

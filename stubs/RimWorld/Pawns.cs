@@ -87,7 +87,8 @@ namespace Verse
             Drawer = new Pawn_DrawTracker(this);
         }
 
-        public bool IsHashIntervalTick(int interval) => Find.TickManager.TicksGame % interval == 0;
+        /// <summary>Offset by the pawn id, so pawns do not all run their interval work on the same tick.</summary>
+        public bool IsHashIntervalTick(int interval) => (Find.TickManager.TicksGame + thingIDNumber) % interval == 0;
 
         public override void Tick()
         {

@@ -78,7 +78,7 @@ namespace Verse
 
     public class Thing : IExposable
     {
-        private static int nextId = 1;
+        internal static int nextId = 1;
         public ThingDef def;
         public int thingIDNumber = -1;
         internal Map mapInt;
@@ -311,6 +311,7 @@ namespace Verse
         {
             var game = new Game();
             Current.Game = game;
+            Thing.nextId = 1;
             game.factionManager.allFactions.AddRange(new[] { new Faction("Colony", true), new Faction("Mechanoids", false), new Faction("Pirates", false) });
             game.World = new World();
             game.FillComponents();
