@@ -58,8 +58,6 @@ namespace StandInGame
             Log.Print($"Loaded {Defs.Count} defs and {Translator.Keyed.Count} keyed strings.");
         }
 
-        public static IEnumerable<Type> AllTypes => AppDomain.CurrentDomain.GetAssemblies().SelectMany(a => { try { return a.GetTypes(); } catch (ReflectionTypeLoadException) { return Type.EmptyTypes; } });
-
         private static IEnumerable<string> XmlFiles(string dir) => Directory.Exists(dir) ? Directory.GetFiles(dir, "*.xml", SearchOption.AllDirectories).OrderBy(f => f) : Enumerable.Empty<string>();
 
         private static XDocument CombineDefs(params string[] dirs)
@@ -135,7 +133,7 @@ namespace StandInGame
         private static void BindDefOfs()
         {
             DefOfHelper.bound = true;
-            foreach (Type t in AllTypes.Where(t => t.IsDefined(typeof(DefOfAttribute))))
+            foreach (Type t in GenTypes.AllTypes.Where(t => t.IsDefined(typeof(DefOfAttribute))))
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Public | BindingFlags.Static).Where(f => typeof(Def).IsAssignableFrom(f.FieldType)))
                     f.SetValue(null, GenDefDatabase.GetDef(f.FieldType, f.Name));
         }

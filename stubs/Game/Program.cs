@@ -38,7 +38,6 @@ namespace StandInGame
         public static int Main(string[] args)
         {
             string modRoot = null;
-            foreach (string dlc in DlcIds.Keys) SetDlc(dlc, true);
             for (int i = 0; i < args.Length; i++)
             {
                 if (args[i] == "--mod") modRoot = args[++i];
@@ -248,7 +247,7 @@ namespace StandInGame
                     break;
                 }
                 case "mods": Log.Print("Active mods: " + string.Join(", ", ModsConfig.ActiveModIds.OrderBy(x => x))); break;
-                case "mod": if (a[2] == "on") ModsConfig.ActiveModIds.Add(a[1]); else ModsConfig.ActiveModIds.Remove(a[1]); Log.Print("Active mods: " + string.Join(", ", ModsConfig.ActiveModIds.OrderBy(x => x))); break;
+                case "mod": if (a[2] == "on") ModsConfig.ActiveModIds.Add(a[1]); else ModsConfig.ActiveModIds.Remove(a[1]); goto case "mods";
                 case "dlc": SetDlc(a[1], a[2] == "on"); Log.Print($"{a[1]} is {(a[2] == "on" ? "active" : "inactive")}."); break;
                 case "call": Log.Print("= " + Show(Call(a[1], a.Skip(2).ToArray()))); break;
                 default: throw new ArgumentException($"unknown command {a[0]} (type help)");

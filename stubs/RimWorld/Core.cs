@@ -209,7 +209,7 @@ namespace Verse
     public static class ModsConfig
     {
         public static bool BiotechActive = true, IdeologyActive = true, AnomalyActive = true, RoyaltyActive = true;
-        public static readonly HashSet<string> ActiveModIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "ludeon.rimworld" };
+        public static readonly HashSet<string> ActiveModIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "ludeon.rimworld", "ludeon.rimworld.biotech", "ludeon.rimworld.ideology", "ludeon.rimworld.anomaly", "ludeon.rimworld.royalty" };
         public static bool IsActive(string packageId) => ActiveModIds.Contains(packageId);
     }
 

@@ -83,10 +83,12 @@ namespace Verse
 
     public static class GenTypes
     {
+        /// <summary>Every type of every loaded assembly; an assembly whose types can't all be loaded is skipped.</summary>
+        public static IEnumerable<Type> AllTypes => AppDomain.CurrentDomain.GetAssemblies().SelectMany(a => { try { return a.GetTypes(); } catch { return Type.EmptyTypes; } });
+
         public static Type GetTypeInAnyAssembly(string name) => AppDomain.CurrentDomain.GetAssemblies()
             .Select(a => a.GetType(name, false)).FirstOrDefault(t => t != null)
-            ?? AppDomain.CurrentDomain.GetAssemblies().SelectMany(a => { try { return a.GetTypes(); } catch { return Type.EmptyTypes; } })
-            .FirstOrDefault(t => t.Name == name);
+            ?? AllTypes.FirstOrDefault(t => t.Name == name);
     }
 
     public static class GenDefDatabase

@@ -341,8 +341,7 @@ namespace Verse
 
     public static class Components
     {
-        public static IEnumerable<Type> Subclasses(Type baseType) => AppDomain.CurrentDomain.GetAssemblies()
-            .SelectMany(a => { try { return a.GetTypes(); } catch { return Type.EmptyTypes; } })
+        public static IEnumerable<Type> Subclasses(Type baseType) => GenTypes.AllTypes
             .Where(t => baseType.IsAssignableFrom(t) && !t.IsAbstract && t != baseType);
     }
 

@@ -18,7 +18,6 @@ namespace AscensionAndFall.Tests
         {
             LoadedModManager.ConfigFolder = Path.Combine(Path.GetTempPath(), "af-tests-" + System.Guid.NewGuid());
             Log.Output = System.Environment.GetEnvironmentVariable("AF_ECHO") != null ? System.Console.WriteLine : null;
-            foreach (string dlc in new[] { "biotech", "ideology", "anomaly", "royalty" }) Program.SetDlc(dlc, true);
             Loader.Start();
             StartLog = Log.Lines.ToList();
         }
