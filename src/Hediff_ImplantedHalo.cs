@@ -619,8 +619,9 @@ namespace AscensionAndFall
             pawn.skills?.Notify_SkillDisablesChanged();
             pawn?.Drawer?.renderer?.SetAllGraphicsDirty();
 
-            // Clear the legacy data from memory
+            // Clear the legacy data from memory, and the stage built from it
             world.RemoveLegacyData(targetLegacyID);
+            cachedStage = null;
         }
     }
 }

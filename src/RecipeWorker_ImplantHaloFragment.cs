@@ -1,5 +1,7 @@
 /*
- * Performs the surgery that implants a halo fragment. It targets the brain, or the head if there
+ * Performs the surgery that implants a halo fragment. Like the game's surgeries it begins with
+ * CheckSurgeryFail, which Patch_Recipe_Surgery_CheckSurgeryFail replaces for mechanoid patients,
+ * and stops there on a failure. It targets the brain, or the head if there
  * is no brain, and reads the fragment's legacy id from CompHaloFragment. For mechanoids it looks
  * that id up in WorldComponent_HaloLegacy and adds an AF_Ascension or AF_Fall condition rebuilt
  * from the stored snapshot. Every other pawn gets AF_ImplantedHalo carrying only the id. The
@@ -12,7 +14,7 @@ using Verse;
 
 namespace AscensionAndFall
 {
-    public class RecipeWorker_ImplantHaloFragment : RecipeWorker
+    public class RecipeWorker_ImplantHaloFragment : Recipe_Surgery
     {
         /// <summary>
         /// Offers at most one part: the brain if the pawn has one, otherwise the first Head in the
@@ -38,6 +40,7 @@ namespace AscensionAndFall
         public override void ApplyOnPawn(Pawn pawn, BodyPartRecord part, Pawn billDoer, List<Thing> ingredients, Bill bill)
         {
             if (pawn == null) return;
+            if (billDoer != null && CheckSurgeryFail(billDoer, pawn, ingredients, part, bill)) return;
 
             // The first ingredient whose def is AF_HaloFragment is the one used; every other
             // ingredient is ignored.

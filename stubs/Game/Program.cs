@@ -20,7 +20,7 @@ namespace StandInGame
   newgame | save <file> | load <file> | tick <n> | seed <n> | roll <v> [v...] | quit
   spawn <kind> <x> <z> [faction] | generate [kind] | pawns | things | defs [prefix]
   pawn <p> | stat <p> <stat> | job <p> <job|none> | thoughts <p> | render <p> [North|East|South|West]
-  gene <p> <gene> | trait <p> <trait> | skill <p> <skill> <level> | hediff <p> <hediff> [severity] | unhediff <p> <hediff> | precept <precept>
+  gene <p> <gene> | trait <p> <trait> | skill <p> <skill> <level> | hediff <p> <hediff> [severity] [part] | unhediff <p> <hediff> | precept <precept>
   break <p> [mood] | hit <p> <damage> <amount> [instigator] | fight <a> <b> | fightchance <a> <b>
   opinion <a> <b> [value] | psyfocus <p> <offset> | kill <p> | resurrect <p>
   bill <recipe> <doer> <patient|-> [thing ids] | place <thing> <x> <z> | inspect <id>
@@ -136,7 +136,7 @@ namespace StandInGame
                 case "trait": P(a[1]).story.traits.GainTrait(new Trait(Def<TraitDef>(a[2]))); Log.Print($"{P(a[1]).LabelShort} has trait {a[2]}."); break;
                 case "hediff":
                 {
-                    Hediff h = HediffMaker.MakeHediff(Def<HediffDef>(a[2]), P(a[1]));
+                    Hediff h = HediffMaker.MakeHediff(Def<HediffDef>(a[2]), P(a[1]), a.Length > 4 ? P(a[1]).RaceProps.body.AllParts.Find(p => p.Label == a[4]) ?? throw new ArgumentException("no such part") : null);
                     if (a.Length > 3) h.Severity = Float(a[3]);
                     P(a[1]).health.AddHediff(h);
                     break;

@@ -77,7 +77,12 @@ namespace Verse
     public class HediffCompProperties
     {
         public Type compClass = typeof(HediffComp);
+    }
+
+    public class HediffCompProperties_SeverityPerDay : HediffCompProperties
+    {
         public float severityPerDay;
+        public HediffCompProperties_SeverityPerDay() => compClass = typeof(HediffComp_SeverityPerDay);
     }
 
     public class HediffComp
@@ -92,7 +97,7 @@ namespace Verse
     /// <summary>Severity changes by severityPerDay, spread over each tick of a day.</summary>
     public class HediffComp_SeverityPerDay : HediffComp
     {
-        public override void CompPostTick(ref float severityAdjustment) => severityAdjustment += props.severityPerDay / GenDate.TicksPerDay;
+        public override void CompPostTick(ref float severityAdjustment) => severityAdjustment += ((HediffCompProperties_SeverityPerDay)props).severityPerDay / GenDate.TicksPerDay;
     }
 
     /// <summary>Makes its comps from the def's comp properties and removes itself when its severity reaches 0 through them.</summary>

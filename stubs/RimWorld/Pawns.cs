@@ -246,7 +246,17 @@ namespace RimWorld
     public class SkillDef : Def { }
     public class GeneDef : Def { }
     public class JobDef : Def { }
-    public class PreceptDef : Def { }
+    public class PreceptDef : Def
+    {
+        public List<PreceptComp> comps = new List<PreceptComp>();
+    }
+
+    public class PreceptComp { }
+
+    public class PreceptComp_SituationalThought : PreceptComp
+    {
+        public ThoughtDef thought;
+    }
 
     public class InteractionDef : Def
     {
@@ -430,7 +440,6 @@ namespace RimWorld
     public class ThoughtDef : Def
     {
         public Type workerClass = typeof(ThoughtWorker);
-        public PreceptDef precept;
         public List<ThoughtStage> stages = new List<ThoughtStage>();
         private ThoughtWorker worker;
         public ThoughtWorker Worker => worker ??= MakeWorker();
@@ -454,10 +463,11 @@ namespace RimWorld
         protected virtual ThoughtState CurrentStateInternal(Pawn p) => ThoughtState.Inactive;
     }
 
-    /// <summary>Only a pawn whose ideo holds the thought's precept can have it.</summary>
+    /// <summary>Only a pawn whose ideo holds a precept that lists this thought among its comps can have it.</summary>
     public abstract class ThoughtWorker_Precept : ThoughtWorker
     {
-        protected override ThoughtState CurrentStateInternal(Pawn p) => p.Ideo != null && p.Ideo.HasPrecept(def.precept) ? ShouldHaveThought(p) : ThoughtState.Inactive;
+        protected override ThoughtState CurrentStateInternal(Pawn p) =>
+            p.Ideo != null && p.Ideo.precepts.Any(pr => pr.comps.OfType<PreceptComp_SituationalThought>().Any(c => c.thought == def)) ? ShouldHaveThought(p) : ThoughtState.Inactive;
         protected abstract ThoughtState ShouldHaveThought(Pawn p);
     }
 
@@ -470,10 +480,30 @@ namespace RimWorld
     public class RecipeDef : Def
     {
         public Type workerClass = typeof(RecipeWorker);
+        public List<ThingDef> recipeUsers;
+        public List<IngredientCount> ingredients = new List<IngredientCount>();
+        public ThingFilter fixedIngredientFilter;
+        public float workAmount;
+        public SkillDef workSkill;
+        public bool targetsBodyPart;
         public List<BodyPartDef> appliedOnFixedBodyParts = new List<BodyPartDef>();
         private RecipeWorker worker;
         public RecipeWorker Worker => worker ??= MakeWorker();
         private RecipeWorker MakeWorker() { var w = (RecipeWorker)Activator.CreateInstance(workerClass); w.recipe = this; return w; }
+    }
+
+    public class ThingCategoryDef : Def { }
+
+    public class ThingFilter
+    {
+        public List<ThingDef> thingDefs;
+        public List<ThingCategoryDef> categories;
+    }
+
+    public class IngredientCount
+    {
+        public ThingFilter filter;
+        public float count;
     }
 
     public class RecipeWorker
@@ -498,7 +528,7 @@ namespace RimWorld
         }
     }
 
-    /// <summary>A bill runs one iteration: a surgery on a patient's first allowed part after the failure check, or a work iteration on the ingredients.</summary>
+    /// <summary>A bill runs one iteration: a surgery on a patient's first allowed part, or a work iteration on the ingredients.</summary>
     public class Bill
     {
         public RecipeDef recipe;
@@ -508,10 +538,7 @@ namespace RimWorld
         {
             RecipeWorker worker = recipe.Worker;
             if (patient == null) { worker.Notify_IterationCompleted(billDoer, ingredients); return; }
-            BodyPartRecord part = worker.GetPartsToApplyOn(patient, recipe).FirstOrDefault();
-            var check = worker as Recipe_Surgery ?? new Recipe_Surgery { recipe = recipe };
-            if (check.CheckSurgeryFail(billDoer, patient, ingredients, part, this)) return;
-            worker.ApplyOnPawn(patient, part, billDoer, ingredients, this);
+            worker.ApplyOnPawn(patient, worker.GetPartsToApplyOn(patient, recipe).FirstOrDefault(), billDoer, ingredients, this);
         }
     }
 

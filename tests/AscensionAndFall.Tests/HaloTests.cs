@@ -23,11 +23,13 @@ namespace AscensionAndFall.Tests
         [Fact]
         public void LimitBreakStopsTheBreakHealsAndAwakens()
         {
-            string o = Game("hit 1 Bomb 10", "gene 1 AF_AptitudeGene", "roll 0.3 0.7 0.1", "break 1", "pawn 1");
+            string o = Game("hit 1 Bomb 10", "hediff 1 MissingBodyPart 1 leg", "hediff 1 BionicArm 1 arm", "gene 1 AF_AptitudeGene", "roll 0.3 0.7 0.1", "break 1", "pawn 1");
             Assert.Contains($"{Name("1")} gained ascension (Circle).", o);
             Assert.Contains($"[message:PositiveEvent] {Name("1")} broke through the mental break: ascension (Circle).", o);
             Assert.Contains("Wander_Psychotic break did not start.", o);
             Assert.Contains($"{Name("1")} lost crush", o);
+            Assert.Contains($"{Name("1")} lost missing body part.", o);
+            Assert.Contains("hediff: Bionic arm on arm", o);
             // Without the gene the chance is 5%, so 0.3 lets the break run; a halo bearer never breaks limits again.
             Assert.Contains("break started", Run("roll 0.3", "break 3"));
             Assert.Contains("break started", Run("roll 0.01", "break 1"));
@@ -43,12 +45,14 @@ namespace AscensionAndFall.Tests
             Assert.Contains("[message:ThreatBig] A soul in an implanted halo stirs", o);
             Assert.Contains("mental state Wander_Psychotic", o);
             Assert.Contains("Wander_Psychotic break did not start.", o);
-            o = Run("tick 20000", "pawn 3", "debug 10");
+            o = Run("tick 20000", "pawn 3", "debug 10", "stat 3 MeleeDamageFactor");
             Assert.Contains($"is now {hugo}", o);
             string traits = o.Split("traits: ")[1].Split('\n')[0];
             Assert.Contains("tough", traits);
             Assert.DoesNotContain("kind", traits);
             Assert.Contains("No legacy souls in world database.", o);
+            // With the snapshot gone the stage is empty at once, as after a reload.
+            Assert.EndsWith("MeleeDamageFactor: 1", o);
         }
 
         [Fact]

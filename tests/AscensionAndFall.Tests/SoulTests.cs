@@ -32,10 +32,10 @@ namespace AscensionAndFall.Tests
             Assert.Contains("on brain.", o);
             o = DeadBearer("roll 0.01", "bill AF_ExtractHaloFragment 2 - 5", "skill 2 Crafting 7", "bill AF_ImplantHaloFragment 2 4 6");
             Assert.Contains("needs Crafting 8", o);
-            o = Run("skill 2 Crafting 8", "roll 0.99", "bill AF_ImplantHaloFragment 2 4 6");
+            o = Run("skill 2 Crafting 8", "skill 2 Medicine 10", "roll 0.26", "bill AF_ImplantHaloFragment 2 4 6");
             Assert.Contains($"{Name("4")} took 5 Bomb damage from {Name("2")}.", o);
             Assert.Contains("it burst.", o);
-            o = Run("skill 2 Crafting 20", "skill 2 Medicine 20", "roll 0.5", "bill AF_ImplantHaloFragment 2 4 6");
+            o = Run("roll 0.24", "bill AF_ImplantHaloFragment 2 4 6");
             Assert.Contains($"{Name("4")} gained fall (Order) on head.", o);
             Assert.Contains("a halo of Order lights up.", o);
             Assert.Contains("The halo fragment is damaged: it holds no soul.", Run("place AF_HaloFragment 20 20", "roll 0.1", "bill AF_ImplantHaloFragment 2 3 7"));
