@@ -107,8 +107,7 @@ namespace AscensionAndFall
         }
 
         /// <summary>
-        /// Only writes log lines and changes no state. Ideology is read from
-        /// ModLister.IdeologyInstalled, while the other two checks use ModsConfig flags.
+        /// Only writes log lines and changes no state. All three checks use ModsConfig flags.
         /// </summary>
         private void CheckActiveDLCs()
         {
@@ -133,7 +132,7 @@ namespace AscensionAndFall
             }
 
             // Ideology DLC check
-            if (ModLister.IdeologyInstalled)
+            if (ModsConfig.IdeologyActive)
             {
                 Log.Message("[AscensionAndFall] Ideology DLC is active. Precept and meme integration is enabled.");
             }

@@ -113,8 +113,8 @@ namespace AscensionAndFall
             {
                 // Without loaded settings the factor is 1, the full-strength values.
                 float currentPerf = AscensionAndFallMod.settings != null ? AscensionAndFallMod.settings.performanceFactor : 1f;
-                // The stage is rebuilt only when the factor changes, so a stage built while no
-                // snapshot matched stays empty until then.
+                // The stage is rebuilt when the factor changes or HijackFinalize clears it, so a
+                // stage built while no snapshot matched stays empty until then.
                 if (cachedStage == null || lastPerformanceFactor != currentPerf)
                 {
                     cachedStage = CreateDynamicStage();
@@ -528,9 +528,10 @@ namespace AscensionAndFall
                     TraitDef def = DefDatabase<TraitDef>.GetNamed(defName, false);
                     if (def != null)
                     {
-                        // Every restored trait gets degree 0, and trait names with no matching def
-                        // are skipped.
-                        pawn.story.traits.GainTrait(new Trait(def, 0, true));
+                        // Every restored trait gets its saved degree (0 when none was saved), and
+                        // trait names with no matching def are skipped.
+                        snapshot.traitDegrees.TryGetValue(defName, out int degree);
+                        pawn.story.traits.GainTrait(new Trait(def, degree, true));
                     }
                 }
             }

@@ -1,7 +1,7 @@
 /*
- * Saved record of a pawn's identity, kept as a legacy soul: name, trait and backstory strings,
- * alignment, halo shape and skill levels. ExposeData writes and reads it as part of whatever
- * object owns it.
+ * Saved record of a pawn's identity, kept as a legacy soul: name, traits with their degrees,
+ * backstory string, alignment, halo shape and skill levels. ExposeData writes and reads it as part
+ * of whatever object owns it.
  */
 using System.Collections.Generic;
 using RimWorld;
@@ -18,6 +18,10 @@ namespace AscensionAndFall
         public int thingIDNumber = -1;
         public Name name;
         public List<string> traits = new List<string>();
+        /// <summary>
+        /// Each trait's degree by defName; a trait missing here is restored at degree 0.
+        /// </summary>
+        public Dictionary<string, int> traitDegrees = new Dictionary<string, int>();
         public string childhoodBackstory;
         public bool isFallen = false;
         public HaloShape haloShape = HaloShape.None;
@@ -32,13 +36,14 @@ namespace AscensionAndFall
             Scribe_Deep.Look(ref name, "name");
             Scribe_Values.Look(ref childhoodBackstory, "childhoodBackstory");
             Scribe_Collections.Look(ref traits, "traits", LookMode.Value);
+            Scribe_Collections.Look(ref traitDegrees, "traitDegrees", LookMode.Value, LookMode.Value);
             Scribe_Values.Look(ref isFallen, "isFallen", false);
             Scribe_Values.Look(ref haloShape, "haloShape", HaloShape.None);
             // Skills are keyed by def and saved by defName, with plain int values.
             Scribe_Collections.Look(ref skillSnapshots, "skillSnapshots", LookMode.Def, LookMode.Value);
             
             // Scribe_Collections leaves collections null when the save has no node for them, so
-            // both are rebuilt empty after loading.
+            // they are rebuilt empty after loading.
             if (skillSnapshots == null) 
             {
                 skillSnapshots = new Dictionary<SkillDef, int>();
@@ -46,6 +51,10 @@ namespace AscensionAndFall
             if (traits == null)
             {
                 traits = new List<string>();
+            }
+            if (traitDegrees == null)
+            {
+                traitDegrees = new Dictionary<string, int>();
             }
         }
     }

@@ -154,9 +154,10 @@ namespace AscensionAndFall
                 {
                     if (trait.def != null)
                     {
-                        // Traits are stored by defName, which HijackFinalize looks up again; the
-                        // fragment inspect string joins them with commas.
+                        // Traits are stored by defName, which HijackFinalize looks up again, with
+                        // their degrees; the fragment inspect string joins the names with commas.
                         data.traits.Add(trait.def.defName);
+                        data.traitDegrees[trait.def.defName] = trait.degree;
                     }
                 }
             }

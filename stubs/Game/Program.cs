@@ -20,7 +20,7 @@ namespace StandInGame
   newgame | save <file> | load <file> | tick <n> | seed <n> | roll <v> [v...] | quit
   spawn <kind> <x> <z> [faction] | generate [kind] | pawns | things | defs [prefix]
   pawn <p> | stat <p> <stat> | job <p> <job|none> | thoughts <p> | render <p> [North|East|South|West]
-  gene <p> <gene> | trait <p> <trait> | skill <p> <skill> <level> | hediff <p> <hediff> [severity] [part] | unhediff <p> <hediff> | precept <precept>
+  gene <p> <gene> | trait <p> <trait> [degree] | skill <p> <skill> <level> | hediff <p> <hediff> [severity] [part] | unhediff <p> <hediff> | precept <precept>
   break <p> [mood] | hit <p> <damage> <amount> [instigator] | fight <a> <b> | fightchance <a> <b>
   opinion <a> <b> [value] | psyfocus <p> <offset> | kill <p> | resurrect <p>
   bill <recipe> <doer> <patient|-> [thing ids] | place <thing> <x> <z> | inspect <id>
@@ -133,7 +133,7 @@ namespace StandInGame
                 case "job": P(a[1]).CurJob = a[2] == "none" ? null : new Job(Def<JobDef>(a[2])); Log.Print($"{P(a[1]).LabelShort} is doing {P(a[1]).CurJob?.def.defName ?? "nothing"}."); break;
                 case "gene": P(a[1]).genes.AddGene(Def<GeneDef>(a[2]), true); Log.Print($"{P(a[1]).LabelShort} has gene {a[2]}."); break;
                 case "skill": P(a[1]).skills.GetSkill(Def<SkillDef>(a[2])).Level = Int(a[3]); Log.Print($"{P(a[1]).LabelShort}'s {a[2]} is {P(a[1]).skills.GetSkill(Def<SkillDef>(a[2])).Level}."); break;
-                case "trait": P(a[1]).story.traits.GainTrait(new Trait(Def<TraitDef>(a[2]))); Log.Print($"{P(a[1]).LabelShort} has trait {a[2]}."); break;
+                case "trait": P(a[1]).story.traits.GainTrait(new Trait(Def<TraitDef>(a[2]), a.Length > 3 ? Int(a[3]) : 0)); Log.Print($"{P(a[1]).LabelShort} has trait {a[2]}."); break;
                 case "hediff":
                 {
                     Hediff h = HediffMaker.MakeHediff(Def<HediffDef>(a[2]), P(a[1]), a.Length > 4 ? P(a[1]).RaceProps.body.AllParts.Find(p => p.Label == a[4]) ?? throw new ArgumentException("no such part") : null);

@@ -241,7 +241,8 @@ namespace RimWorld
 {
     using Verse;
 
-    public class TraitDef : Def { }
+    public class TraitDef : Def { public List<TraitDegreeData> degreeDatas = new List<TraitDegreeData>(); }
+    public class TraitDegreeData { public int degree; public string label; }
     public class BackstoryDef : Def { }
     public class SkillDef : Def { }
     public class GeneDef : Def { }
@@ -275,7 +276,7 @@ namespace RimWorld
         public bool forced;
         public Trait() { }
         public Trait(TraitDef def, int degree = 0, bool forced = false) { this.def = def; this.degree = degree; this.forced = forced; }
-        public string Label => def.label ?? def.defName;
+        public string Label => def.degreeDatas.Find(d => d.degree == degree)?.label ?? def.label ?? def.defName;
         public void ExposeData()
         {
             Scribe_Defs.Look(ref def, "def");

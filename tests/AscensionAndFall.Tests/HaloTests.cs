@@ -38,7 +38,7 @@ namespace AscensionAndFall.Tests
         [Fact]
         public void ImplantedHaloPossessesOnMoodBreaksAndHijacksAfter20000Ticks()
         {
-            string soul = Game("trait 1 Tough", "roll 0.01 0.1 0.1", "break 1", "kill 1");
+            string soul = Game("trait 1 Tough", "trait 1 Nerves 2", "roll 0.01 0.1 0.1", "break 1", "kill 1");
             string hugo = Name("1");
             string o = Run("roll 0.01", "bill AF_ExtractHaloFragment 2 - 5", "roll 0.1", "bill AF_ImplantHaloFragment 2 3 6", "trait 3 Kind",
                 "roll 0.9", "break 3", "roll 0.5", "break 3 mood", "break 3", "pawn 3");
@@ -49,6 +49,7 @@ namespace AscensionAndFall.Tests
             Assert.Contains($"is now {hugo}", o);
             string traits = o.Split("traits: ")[1].Split('\n')[0];
             Assert.Contains("tough", traits);
+            Assert.Contains("iron-willed", traits);
             Assert.DoesNotContain("kind", traits);
             Assert.Contains("No legacy souls in world database.", o);
             // With the snapshot gone the stage is empty at once, as after a reload.
