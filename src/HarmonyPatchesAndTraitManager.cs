@@ -341,20 +341,20 @@ namespace AscensionAndFall
                             else
                             {
                                 // 8 chances out of 20 to be injured
-                                BodyPartRecord iPart = null;
+                                BodyPartRecord injuredPart = null;
                                 // The injured part is drawn uniformly from all of the race's body
                                 // parts, internal ones included. If the body lists no parts, the
                                 // part stays null.
                                 List<BodyPartRecord> allParts = __instance.RaceProps.body.AllParts;
                                 if (allParts.Count > 0)
                                 {
-                                    iPart = allParts.RandomElement();
+                                    injuredPart = allParts.RandomElement();
                                 }
                                 // Deals 25 blunt damage with zero armor penetration and angle -1,
                                 // credited to the Component pawn.
-                                DamageInfo iDinfo = new DamageInfo(DamageDefOf.Blunt, 25f, 0f, -1f, instigator, iPart);
+                                DamageInfo injuryDinfo = new DamageInfo(DamageDefOf.Blunt, 25f, 0f, -1f, instigator, injuredPart);
                                 dealingComponentInjury = true;
-                                try { __instance.TakeDamage(iDinfo); } finally { dealingComponentInjury = false; }
+                                try { __instance.TakeDamage(injuryDinfo); } finally { dealingComponentInjury = false; }
                                 Messages.Message("AF_Component_SocialFightInjure".Translate(instigator.LabelShort, __instance.LabelShort), instigator, MessageTypeDefOf.NegativeEvent, true);
                             }
                         }
@@ -448,10 +448,10 @@ namespace AscensionAndFall
         {
             if (___pawn == null || initiator == null) return;
 
-            bool isInstigatorComponent = HasComponentFall(___pawn);
+            bool isRecipientComponent = HasComponentFall(___pawn);
             bool isInitiatorComponent = HasComponentFall(initiator);
 
-            if (isInstigatorComponent || isInitiatorComponent)
+            if (isRecipientComponent || isInitiatorComponent)
             {
                 __result *= 3.0f; // Triple the chance
             }

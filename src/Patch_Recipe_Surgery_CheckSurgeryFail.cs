@@ -43,27 +43,26 @@ namespace AscensionAndFall
                 }
 
                 // Custom success formula
-                float medicineLevel = (surgeon.skills?.GetSkill(SkillDefOf.Medicine)?.Level / 20f) ?? 0f;
+                float medicineNorm = (surgeon.skills?.GetSkill(SkillDefOf.Medicine)?.Level / 20f) ?? 0f;
                 float craftingNorm = craftingLevel / 20f;
 
                 // SuccessRate = (MedicineLevel/20)*0.5 + (CraftingLevel/20)*0.5
-                float successRate = (medicineLevel * 0.5f) + (craftingNorm * 0.5f);
+                float successChance = (medicineNorm * 0.5f) + (craftingNorm * 0.5f);
 
                 // Deduct 20% from the success chance, partly restored for a mechanitor
-                float failChance = successRate;
                 // Example: Medicine 10 and Crafting 12 give 0.25 + 0.30 = 0.55, then 0.35 after
                 // the deduction, or 0.45 for a mechanitor.
-                failChance -= 0.2f;
+                successChance -= 0.2f;
                 if (isMechanitor)
                 {
-                    failChance += 0.1f; // Small bonus for mechanitor
+                    successChance += 0.1f; // Small bonus for mechanitor
                 }
 
-                // This value is the success chance: the roll below fails when Rand.Value exceeds
-                // it, so the clamp keeps both outcomes at least 5% likely.
-                failChance = Mathf.Clamp(failChance, 0.05f, 0.95f);
+                // The roll below fails when Rand.Value exceeds this chance, so the clamp keeps
+                // both outcomes at least 5% likely.
+                successChance = Mathf.Clamp(successChance, 0.05f, 0.95f);
 
-                if (Rand.Value > failChance)
+                if (Rand.Value > successChance)
                 {
                     // Failure Outcome: Deals damage to the patient and consumes base components
                     if (part != null)

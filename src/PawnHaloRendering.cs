@@ -35,9 +35,9 @@ namespace AscensionAndFall
         protected override string TexPathFor(Pawn pawn)
         {
             HaloShape shape;
-            bool paused;
+            bool isAsc;
 
-            if (PawnRenderTree_SetupDynamicNodes_Patch.GetHaloShapeAndState(pawn, out shape, out paused))
+            if (PawnRenderTree_SetupDynamicNodes_Patch.GetHaloShapeAndState(pawn, out shape, out isAsc))
             {
                 // The texture name is the enum name, so each HaloShape needs a texture of the same
                 // name under Things/Halo; a failed lookup falls back to Circle.
@@ -54,8 +54,8 @@ namespace AscensionAndFall
             float alpha = 0.7f;
 
             HaloShape shape;
-            bool paused;
-            if (PawnRenderTree_SetupDynamicNodes_Patch.GetHaloShapeAndState(pawn, out shape, out paused))
+            bool isAsc;
+            if (PawnRenderTree_SetupDynamicNodes_Patch.GetHaloShapeAndState(pawn, out shape, out isAsc))
             {
                 switch (shape)
                 {
@@ -99,10 +99,10 @@ namespace AscensionAndFall
             if (pawn != null)
             {
                 HaloShape shape;
-                bool paused;
+                bool isAsc;
 
                 // Hide the halo in specific cases
-                if (PawnRenderTree_SetupDynamicNodes_Patch.GetHaloShapeAndState(pawn, out shape, out paused))
+                if (PawnRenderTree_SetupDynamicNodes_Patch.GetHaloShapeAndState(pawn, out shape, out isAsc))
                 {
                     // Branch still gets a colour in ColorFor but is never drawn.
                     if (shape == HaloShape.Branch)

@@ -321,26 +321,26 @@ namespace AscensionAndFall
             if (HasHalo(pawn))
             {
                 PawnRenderNodeTagDef parentTag = PawnRenderNodeTagDefOf.Head;
-                PawnRenderNode headNode = null;
+                PawnRenderNode parentNode = null;
 
                 // Picks the anchor in order: head node first, then body node, then the root node
                 // with its own tag. parentTag is stored in the props and later selects the height
                 // rule in OffsetFor.
-                if (__instance.TryGetNodeByTag(PawnRenderNodeTagDefOf.Head, out headNode))
+                if (__instance.TryGetNodeByTag(PawnRenderNodeTagDefOf.Head, out parentNode))
                 {
                     parentTag = PawnRenderNodeTagDefOf.Head;
                 }
-                else if (__instance.TryGetNodeByTag(PawnRenderNodeTagDefOf.Body, out headNode))
+                else if (__instance.TryGetNodeByTag(PawnRenderNodeTagDefOf.Body, out parentNode))
                 {
                     parentTag = PawnRenderNodeTagDefOf.Body;
                 }
                 else if (__instance.rootNode != null)
                 {
-                    headNode = __instance.rootNode;
-                    parentTag = headNode.Props.tagDef;
+                    parentNode = __instance.rootNode;
+                    parentTag = parentNode.Props.tagDef;
                 }
 
-                if (headNode != null)
+                if (parentNode != null)
                 {
                     // Checks debugLabel across the whole tree so that running setup again on the
                     // same tree doesn't add a second outline or core.
@@ -354,7 +354,7 @@ namespace AscensionAndFall
                             debugLabel = "HaloOutline"
                         };
                         var outlineNode = new PawnRenderNode_HaloOutline(pawn, outlineProps, __instance);
-                        AddChildMethod?.Invoke(__instance, new object[] { outlineNode, headNode });
+                        AddChildMethod?.Invoke(__instance, new object[] { outlineNode, parentNode });
                     }
 
                     if (!TreeContainsNodeWithLabel(__instance, "HaloCore"))
@@ -367,7 +367,7 @@ namespace AscensionAndFall
                             debugLabel = "HaloCore"
                         };
                         var coreNode = new PawnRenderNode_HaloCore(pawn, coreProps, __instance);
-                        AddChildMethod?.Invoke(__instance, new object[] { coreNode, headNode });
+                        AddChildMethod?.Invoke(__instance, new object[] { coreNode, parentNode });
                     }
                 }
             }
