@@ -118,7 +118,7 @@ namespace AscensionAndFall
         {
             pawn.mindState?.mentalStateHandler?.Reset();
             
-            // Heal missing parts and bad hediffs before applying Ascende/Fall
+            // Heal missing parts and bad hediffs before applying Ascension/Fall
             HealPawn(pawn);
             
             bool isFall = Rand.Value < 0.5f;
@@ -537,7 +537,7 @@ namespace AscensionAndFall
                     // keeps the factor at 0 after the full span instead of letting it go negative
                     // and flip the opinion's sign.
                     if (elapsedTicks < 0) elapsedTicks = 0;
-                    float factor = 1.0f - ((float)elapsedTicks / 1200000.0f);
+                    float factor = 1.0f - (elapsedTicks / 1200000.0f);
                     return UnityEngine.Mathf.Clamp01(factor);
                 }
             }

@@ -180,10 +180,10 @@ namespace AscensionAndFall
                 switch (shape)
                 {
                     case HaloShape.Circle:
-                        sb.AppendLine("AF_Tooltip_Circle_Desc".Translate((Mathf.RoundToInt(20 * pf)).ToString(), (Mathf.RoundToInt(100 * pf)).ToString(), (Mathf.RoundToInt(40 * pf)).ToString()));
+                        sb.AppendLine("AF_Tooltip_Circle_Desc".Translate(Mathf.RoundToInt(20 * pf).ToString(), Mathf.RoundToInt(100 * pf).ToString(), Mathf.RoundToInt(40 * pf).ToString()));
                         break;
                     case HaloShape.Branch:
-                        sb.AppendLine("AF_Tooltip_Branch_Desc".Translate((1.00f * pf).ToString("F2"), (Mathf.RoundToInt(30 * pf)).ToString()));
+                        sb.AppendLine("AF_Tooltip_Branch_Desc".Translate((1.00f * pf).ToString("F2"), Mathf.RoundToInt(30 * pf).ToString()));
                         break;
                     case HaloShape.Communication:
                         sb.AppendLine("AF_Tooltip_Communication_Desc".Translate());
@@ -193,7 +193,7 @@ namespace AscensionAndFall
                         break;
                 }
 
-                int percentage = (Mathf.RoundToInt(pf * 100f));
+                int percentage = Mathf.RoundToInt(pf * 100f);
                 sb.AppendLine();
                 sb.AppendLine("AF_Tooltip_PerformanceFactor_Warning".Translate(percentage));
 
@@ -306,7 +306,7 @@ namespace AscensionAndFall
                         title,
                         text,
                         LetterDefOf.PositiveEvent,
-                        (LookTargets)pawn
+                        pawn
                     );
                 }
             }

@@ -22,7 +22,7 @@ namespace AscensionAndFall
     public static class Patch_Recipe_Surgery_CheckSurgeryFail
     {
         [HarmonyPrefix]
-        public static bool Prefix(Recipe_Surgery __instance, Pawn surgeon, Pawn patient, List<Thing> ingredients, BodyPartRecord part, Bill? bill, ref bool __result)
+        public static bool Prefix(Recipe_Surgery __instance, Pawn surgeon, Pawn patient, List<Thing> ingredients, BodyPartRecord part, Bill bill, ref bool __result)
         {
             // A missing bill, recipe, surgeon or patient falls through to the original check.
             if (bill == null || bill.recipe == null || surgeon == null || patient == null) return true;

@@ -80,7 +80,7 @@ namespace AscensionAndFall
         public override Graphic GraphicFor(Pawn pawn)
         {
             // The graphic is built at unit draw size and is shrunk later by the worker's ScaleFor.
-            return GraphicDatabase.Get<Graphic_Single>(this.TexPathFor(pawn) , this.ShaderFor(pawn), Vector2.one, this.ColorFor(pawn));
+            return GraphicDatabase.Get<Graphic_Single>(TexPathFor(pawn), ShaderFor(pawn), Vector2.one, ColorFor(pawn));
         }
     }
 
@@ -89,7 +89,7 @@ namespace AscensionAndFall
         public override bool CanDrawNow(PawnRenderNode node, PawnDrawParms parms)
         {
             // A null pawn or a failed lookup also returns false further down.
-            if (base.CanDrawNow(node, parms) == false)
+            if (!base.CanDrawNow(node, parms))
             {
                 return false;
             }

@@ -87,10 +87,9 @@ namespace AscensionAndFall
         {
             if (pawn == null) return -1;
 
-            PawnSoulSnapshot data;
             // The ID is taken here, before the rest of the data is gathered, so the counter
             // advances on every non-null call.
-            data = new PawnSoulSnapshot
+            PawnSoulSnapshot data = new PawnSoulSnapshot
             {
                 legacyId = nextLegacyId++,
                 thingIDNumber = pawn.thingIDNumber,
@@ -150,7 +149,7 @@ namespace AscensionAndFall
 
             if (pawn.story?.traits?.allTraits != null)
             {
-                foreach (RimWorld.Trait trait in pawn.story.traits.allTraits)
+                foreach (Trait trait in pawn.story.traits.allTraits)
                 {
                     if (trait.def != null)
                     {
